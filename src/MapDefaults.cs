@@ -125,6 +125,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
                 // Catches an index that parsed without error but held no DataInfo element.
                 if (!DataElementFound)
                     throw new Exception("Incorrect format for Data\\Data.xml, Reinstall HEKPlus");
+                MapDefaults.Initialized = true;
             }
             catch (Exception ex)
             {
