@@ -71,7 +71,7 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 
 		/// <summary>
 		/// A map of version 8: two tag types, then a globals tag at 3000, a scenario at 3256 and a
-		/// BSP whose reference in the scenario is at 3900; paths from 2200 on.
+		/// BSP whose reference in the scenario is at 3968, after one to an unknown tag; paths from 2200 on.
 		/// </summary>
 		public static string H2(string name)
 		{
@@ -91,8 +91,9 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 				Put(w, path, Paths[i]);
 				path += (uint)Paths[i].Length + 1;
 			}
-			Put(w, 3256 + 528, 1, H2Base + 3900);
-			Put(w, 3900, 0x5000, 0x800, 0, 0, 0, Id(2));
+			Put(w, 3256 + 528, 2, H2Base + 3900);
+			Put(w, 3900, 0x4000, 0x800, 0, 0, 0, 0x12345678);
+			Put(w, 3968, 0x5000, 0x800, 0, 0, 0, Id(2));
 			return Save(ms);
 		}
 	}
