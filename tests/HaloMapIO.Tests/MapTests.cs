@@ -72,7 +72,7 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 			Assert.Equal("mymap", other.MapName);
 			Assert.Equal("Ivory Tower", xbox.MapName);
 			Assert.Equal("scenario", pc.Tags[0].TagClassLong);
-			Assert.Equal("globals", xbox.Tags[0].TagClassLong);
+			Assert.Equal("render_model", xbox.Tags[0].TagClassLong);
 		}
 
 		[Fact]

@@ -70,14 +70,14 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 		}
 
 		/// <summary>
-		/// A map of version 8: two tag types, then a globals tag at 3000, a scenario at 3256 and a
+		/// A map of version 8: two tag types, then a render model at 3000, a scenario at 3256 and a
 		/// BSP whose reference in the scenario is at 3968, after one to an unknown tag; paths from 2200 on.
 		/// </summary>
 		public static string H2(string name)
 		{
 			MemoryStream ms = new MemoryStream(new byte[4000]);
 			BinaryWriter w = new BinaryWriter(ms);
-			uint[] classes = { Functions.StringToUInt("matg"), Functions.StringToUInt("scnr"), Functions.StringToUInt("sbsp") };
+			uint[] classes = { Functions.StringToUInt("mode"), Functions.StringToUInt("scnr"), Functions.StringToUInt("sbsp") };
 			uint[] offsets = { H2Base + 3000, H2Base + 3256, 0 };
 
 			Put(w, 0, Functions.StringToUInt("head"), 8, 4000, 0, 2048, 952);
