@@ -95,7 +95,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				readline = sr.ReadLine();
 				Hps.LastLine++;
 			
-				if(readline != null)
+				if(readline != null && readline.IndexOf(',') >= 0)
 				{
 					string[] result;
 					char[] split = {','};
@@ -108,7 +108,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 
 					for(int i=0; i<2; i++)
 					{
-						if(result[i][0] == '0' && (result[i][1] == 'x' || result[i][1] == 'X'))
+						if(result[i].Length > 1 && result[i][0] == '0' && (result[i][1] == 'x' || result[i][1] == 'X'))
 						{
 							data[i] = Convert.ToUInt32(result[i], 16);
 						}
@@ -135,7 +135,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 							string path = Application.StartupPath + "\\Data\\";
 							char[] quote = {'\"'};
 
-							Hps = new HashTableParseStream(new FileStream(path+result[1].Trim(quote), FileMode.Open), Hps);
+							Hps = new HashTableParseStream(new FileStream(path+result[1].Trim(quote), FileMode.Open, FileAccess.Read), Hps);
 							sr = new StreamReader(Hps.HashTableStream);
 
 							break;
@@ -222,7 +222,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				while(!DE)
 				{
 					de.MoveNext();
-					if(de.Key.GetHashCode() == Key.GetHashCode())
+					if(de.Key.Equals(Key))
 					{
 						DE = true;
 						break;
@@ -247,7 +247,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				while(!DE)
 				{
 					de.MoveNext();
-					if(de.Value.GetHashCode() == Value.GetHashCode())
+					if(de.Value.Equals(Value))
 					{
 						DE = true;
 						break;

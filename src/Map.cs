@@ -724,6 +724,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				{
 					this.OnOutput(new OutputStringEventArgs("This is not a valid map file\r\n\r\n" +
 						"Failed to open map file\r\n"));
+					this.CloseMap();
 					MapStream = null;
 					this.ProgressBarInUse = false;
 					this.OnProgressUpdated(new EventArgs());
@@ -929,6 +930,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				this.ProgressBarInUse = false;
 				this.OnProgressUpdated(new EventArgs());
 
+				this.CloseMap();
 				this.MapStream = null;
 				statusString = "";
 				this.OnStatusUpdated(new EventArgs());				

@@ -86,6 +86,8 @@ namespace GarleTra.HEKPlus.HaloMapIO
                         // A Data entry before any opening DataInfo element is rejected as bad
                         // format.
                         case "Data":
+                            if (!(reader.IsStartElement()))
+                                break;
                             if (!(DataElementFound))
                                 throw new Exception(@"Invalid Data.XML format!");
 
@@ -94,7 +96,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
                                 throw new Exception("'" + Folder + @"\" + reader.GetAttribute("Name") +
                                                     @"' Does not exist, yet it is referenced in Data.xml");
 
-                            file = new FileStream(Application.StartupPath + @"\" + Folder + @"\" + reader.GetAttribute("Name"), FileMode.Open);
+                            file = new FileStream(Application.StartupPath + @"\" + Folder + @"\" + reader.GetAttribute("Name"), FileMode.Open, FileAccess.Read);
 
                             // MapNames takes priority over TagTypes when both are open. A Type
                             // other than H1 or H2 opens the file but fills no table.

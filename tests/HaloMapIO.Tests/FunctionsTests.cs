@@ -35,7 +35,7 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 			File.WriteAllText(include, "\"included\", 0x1\r\n");
 			try
 			{
-				string text = "0x10, 0x20\r\nU\"sky \", \"sky\"\r\n\"name\", 42\r\ninclude, \"IncludeTest.txt\"\r\n\"name\", \"later\"\r\n7, \"seven\"\r\n";
+				string text = "0x10, 0x20\r\nU\"sky \", \"sky\"\r\n\"name\", 42\r\ninclude, \"IncludeTest.txt\"\r\n\"name\", \"later\"\r\n7, \"seven\"\r\n\r\n0, \"zero\"\r\n";
 				Hashtable ht = Functions.ParseHashtableFile(new MemoryStream(Encoding.ASCII.GetBytes(text)));
 
 				Assert.Equal(0x20u, ht[0x10u]);
@@ -43,7 +43,8 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 				Assert.Equal("later", ht["name"]);
 				Assert.Equal(1u, ht["included"]);
 				Assert.Equal("seven", ht[7u]);
-				Assert.Equal(5, ht.Count);
+				Assert.Equal("zero", ht[0u]);
+				Assert.Equal(6, ht.Count);
 			}
 			finally
 			{

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace GarleTra.HEKPlus.HaloMapIO.Tests
@@ -98,8 +99,15 @@ namespace GarleTra.HEKPlus.HaloMapIO.Tests
 			File.WriteAllBytes(file, new byte[2048]);
 			Map map = new Map(delegate(object sender, Map.OutputStringEventArgs e) { output += e.OutputText; });
 			Assert.False(map.OpenMap(file));
+			new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 			File.Delete(file);
 			Assert.Contains("This is not a valid map file", output);
+
+			file = MapWriter.H1(7, "bloodgulch");
+			File.WriteAllBytes(file, File.ReadAllBytes(file).Take(2100).ToArray());
+			Assert.False(map.OpenMap(file));
+			new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+			File.Delete(file);
 
 			output = "";
 			Assert.False(map.OpenMap(file));
