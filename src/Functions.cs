@@ -114,21 +114,21 @@ namespace GarleTra.HEKPlus.HaloMapIO
 						}
 						else if(result[i][0] == 'U')
 						{
-							string ujoe = result[i].Remove(0, 1);
+							string unprefixed = result[i].Remove(0, 1);
 
 							char[] quote = {'\"'};
-							string joe = ujoe.Trim(quote);
+							string unquoted = unprefixed.Trim(quote);
 
-							data[i] = StringToUInt(joe);
+							data[i] = StringToUInt(unquoted);
 						}
 						else if(result[i][0] == '\"')
 						{
-							string joe;
+							string unquoted;
 
 							char[] quote = {'\"'};
-							joe = result[i].Trim(quote);
+							unquoted = result[i].Trim(quote);
 
-							data[i] = joe;
+							data[i] = unquoted;
 						}
 						else if(result[0][0] == 'i' || result[0][0] == 'I') //is the next line an include statement?
 						{
@@ -218,13 +218,13 @@ namespace GarleTra.HEKPlus.HaloMapIO
 			if(ht.ContainsKey(Key))
 			{
 				IDictionaryEnumerator de = ht.GetEnumerator();
-				bool DE = false;
-				while(!DE)
+				bool found = false;
+				while(!found)
 				{
 					de.MoveNext();
 					if(de.Key.Equals(Key))
 					{
-						DE = true;
+						found = true;
 						break;
 					}
 				}
@@ -243,13 +243,13 @@ namespace GarleTra.HEKPlus.HaloMapIO
 			if(ht.ContainsValue(Value))
 			{
 				IDictionaryEnumerator de = ht.GetEnumerator();
-				bool DE = false;
-				while(!DE)
+				bool found = false;
+				while(!found)
 				{
 					de.MoveNext();
 					if(de.Value.Equals(Value))
 					{
-						DE = true;
+						found = true;
 						break;
 					}
 				}

@@ -677,11 +677,11 @@ namespace GarleTra.HEKPlus.HaloMapIO
 		public bool OpenMap(string filename)
 		{
 			fn = filename;
-			Functions.HiPerfTimer ht = new Functions.HiPerfTimer();
+			Functions.HiPerfTimer timer = new Functions.HiPerfTimer();
 
 			try
 			{	
-				ht.Start();
+				timer.Start();
 
 				//initialise progress and status bars
 				progressBarMaximum = 0;
@@ -917,15 +917,15 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				statusString = "";
 				this.OnStatusUpdated(new EventArgs());
 
-				ht.Stop();
-				this.OnOutput(new OutputStringEventArgs("Time Taken: " + ht.Duration +
+				timer.Stop();
+				this.OnOutput(new OutputStringEventArgs("Time Taken: " + timer.Duration +
 					" seconds\r\n" + "\r\n"));
 
 				return true;				
 			}
 			catch(Exception x)
 			{
-				ht.Stop();
+				timer.Stop();
 
 				this.ProgressBarInUse = false;
 				this.OnProgressUpdated(new EventArgs());
