@@ -704,16 +704,16 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				int mapId = FileHeader.MapVersion();
 				switch(mapId)
 				{
-					case 5:
+					case (int)MapVersion.HaloXbox:
 						Version = MapVersion.HaloXbox;
 						break;
-					case 609:
+					case (int)MapVersion.HaloCE:
 						Version = MapVersion.HaloCE;
 						break;
-					case 7:
+					case (int)MapVersion.HaloPC:
 						Version = MapVersion.HaloPC;
 						break;
-					case 8:
+					case (int)MapVersion.Halo2Xbox:
 						Version = MapVersion.Halo2Xbox;
 						break;
 				}
