@@ -49,7 +49,7 @@ namespace GarleTra.HEKPlus.HaloMapIO
 			{
 				get
 				{
-					return (double) (stopTime - startTime) / (double) freq;
+					return (double) (stopTime - startTime) / freq;
 				}
 			}
 

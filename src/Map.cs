@@ -276,10 +276,8 @@ namespace GarleTra.HEKPlus.HaloMapIO
 					Raw.maptype = bs.ReadInt32();
 
 					bs.BaseStream.Seek(408, SeekOrigin.Begin);
-					Raw.name = new char[36];
 					Raw.name = bs.ReadChars(36);
 
-					Raw.h2_scnrstring = new char[260];
 					Raw.h2_scnrstring = bs.ReadChars(260);
 						
 					bs.BaseStream.Seek(708, SeekOrigin.Begin);
@@ -292,7 +290,6 @@ namespace GarleTra.HEKPlus.HaloMapIO
 				else
 				{
 					bs.BaseStream.Seek(8, SeekOrigin.Current);
-					Raw.name = new char[32];
 					Raw.name = bs.ReadChars(32);
 
 					Raw.builddate = bs.ReadChars(32);
